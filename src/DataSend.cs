@@ -190,19 +190,19 @@ namespace FirmwareUpdate
                         }
                         else
                         {
-                            // The first chunk of a reply is kept only if it contains the byte
-                            // 0xA5. A chunk without it is dropped and reading goes on.
+                            // The first chunk of a reply is kept from the header's first byte
+                            // 0x65 on. A chunk without it is dropped and reading goes on.
                             if (received_count == 0)
                             {
 
-                                int starIndex = Array.IndexOf(buf, Convert.ToByte("A5", 16));
+                                int starIndex = Array.IndexOf(buf, Convert.ToByte("65", 16));
                                 if (starIndex < 0)
                                 {
                                     Thread.Sleep(1);
                                     passNo++;
                                     continue;
                                 }
-                                Array.Copy(buf, 0, buffer, received_count, recBytesCount - starIndex);
+                                Array.Copy(buf, starIndex, buffer, received_count, recBytesCount - starIndex);
                                 received_count += recBytesCount - starIndex; ;
                             }
                             else

@@ -134,27 +134,25 @@ namespace FirmwareUpdate
         protected BackgroundWorker bworker = new BackgroundWorker();
         #endregion
 
+        /// <summary>
+        /// Attaches the timer and worker handlers once, when the dialog is built.
+        /// </summary>
         public FrmBase(Window win)
         {
             this.window = win;
+            tm.Elapsed += new ElapsedEventHandler(Tm_Elapsed);
+            // Cancellation must be enabled, or CancelAsync on the worker throws
+            // InvalidOperationException.
+            this.bworker.WorkerSupportsCancellation = true;
+            this.bworker.DoWork += bworker_DoWork;
         }
 
-        /// <summary>
-        /// Raises Finished first, then attaches the timer and worker handlers. Tm_Elapsed and
-        /// bworker_DoWork run only after this method has been called, and each call attaches them
-        /// once more.
-        /// </summary>
         protected void OnFinished()
         {
             if(Finished != null)
             {
                 Finished();
             }
-            tm.Elapsed += new ElapsedEventHandler(Tm_Elapsed);
-            // Cancellation must be enabled, or CancelAsync on the worker throws
-            // InvalidOperationException.
-            this.bworker.WorkerSupportsCancellation = true;
-            this.bworker.DoWork += bworker_DoWork;
         }
         #region 可改写功能
         public virtual void OK()

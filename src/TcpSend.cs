@@ -266,10 +266,10 @@ namespace FirmwareUpdate
                     if (received_count == 0)
                     {
 
-                        int starIndex = Array.IndexOf(buf, Convert.ToByte("A5", 16));
+                        int starIndex = Array.IndexOf(buf, Convert.ToByte("65", 16));
                         if (starIndex >= 0)
                         {
-                            Array.Copy(buf, 0, buffer, received_count, buf.Length - starIndex);
+                            Array.Copy(buf, starIndex, buffer, received_count, buf.Length - starIndex);
                             received_count += recBytesCount - starIndex;
                         }
                     }

@@ -317,6 +317,11 @@ namespace FirmwareUpdate
         #region 按键事件
         private void btn_Close_Click(object sender, EventArgs e)
         {
+            Close();
+        }
+
+        public override void Close()
+        {
             tm.Enabled = false;
             DataSend.SendThreadClose();
             if (bworker.IsBusy)
@@ -328,7 +333,7 @@ namespace FirmwareUpdate
             if(!ExitApp)
                 System.Environment.Exit(0);
             else {
-                Close();
+                OnFinished();
             }
         }
 
@@ -339,7 +344,7 @@ namespace FirmwareUpdate
             #region
             // Receive callbacks arrive off the UI thread, so all state changes and the queue
             // handling are marshalled to the window dispatcher.
-            window.Dispatcher.BeginInvoke((new MethodInvoker(() =>
+            window.Dispatcher.BeginInvoke(new MethodInvoker(() =>
             {
                 _online = true;
                 _stop = true;
@@ -442,7 +447,7 @@ namespace FirmwareUpdate
                     BarValue += sendDataLength;
                     DataSend.DevFrameList.Enqueue(_tempList.Dequeue());
                 }
-            }), null));
+            }), null);
             #endregion
         }
         //自动搜索设备
@@ -526,7 +531,7 @@ namespace FirmwareUpdate
             #region
             try
             {
-                window.Dispatcher.BeginInvoke((new MethodInvoker(() =>
+                window.Dispatcher.BeginInvoke(new MethodInvoker(() =>
                 {
                     if (_online)
                     {
@@ -539,7 +544,7 @@ namespace FirmwareUpdate
                     }
                     else
                         tm.Enabled = true;
-                }), null));
+                }), null);
             }
             catch { }
             #endregion

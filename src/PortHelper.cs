@@ -1,0 +1,39 @@
+using System.IO.Ports;
+
+namespace FirmwareUpdate
+{
+    /// <summary>
+    /// Holds the one serial port that DataSend writes to and reads from.
+    /// </summary>
+    class PortHelper
+    {
+        /// <summary>
+        /// Exists from the start, so callers may read it before any port is opened.
+        /// </summary>
+        public static SerialPort ComPort = new SerialPort();
+
+        /// <summary>
+        /// Drops the old port and opens a new one with no parity and one stop bit. False when the
+        /// port cannot be opened, which callers take as "try another port".
+        /// </summary>
+        public static bool OpenComPort(string portName, int baudRate, int dataBits)
+        {
+            try
+            {
+                if (ComPort != null) ComPort.Dispose();
+                ComPort = new SerialPort(portName, baudRate, Parity.None, dataBits, StopBits.One);
+                ComPort.Open();
+                return true;
+            }
+            catch
+            {
+                return false;
+            }
+        }
+
+        public static void CloseComPort()
+        {
+            if (ComPort != null && ComPort.IsOpen) ComPort.Close();
+        }
+    }
+}

@@ -1,0 +1,23 @@
+// Stand-in for the encoding detector that the dialogs use on an image's notes; the original
+// library is not served here, so detection is handed on to the UTF.Unknown package.
+using System;
+using System.Text;
+using UtfUnknown;
+
+namespace FirmwareUpdate
+{
+    class IdentifyEncoding
+    {
+        /// <summary>
+        /// A name that Encoding.GetEncoding accepts, or "OTHER" when nothing is detected.
+        /// </summary>
+        public string GetEncodingName(sbyte[] bytes)
+        {
+            byte[] data = Array.ConvertAll(bytes, b => (byte)b);
+            DetectionResult result = CharsetDetector.DetectFromBytes(data);
+            if (result.Detected == null || result.Detected.Encoding == null)
+                return "OTHER";
+            return result.Detected.Encoding.WebName;
+        }
+    }
+}

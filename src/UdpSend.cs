@@ -66,8 +66,8 @@ namespace FirmwareUpdate
                     }
                     if (!resucc)
                     {
-                        if (DevRecErr != null) DevRecErr("T0013");
                         DevFrameList.Clear();
+                        if (DevRecErr != null) DevRecErr("T0013");
                     }
                 }
             }

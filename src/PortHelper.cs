@@ -7,10 +7,25 @@ namespace FirmwareUpdate
     /// </summary>
     class PortHelper
     {
+        private static SerialPort comPort = new SerialPort();
+
         /// <summary>
-        /// Exists from the start, so callers may read it before any port is opened.
+        /// Exists from the start, so callers may read it before any port is opened. Callers set it
+        /// to null to drop the port and may read it again afterwards: a new closed port then
+        /// stands in its place.
         /// </summary>
-        public static SerialPort ComPort = new SerialPort();
+        public static SerialPort ComPort
+        {
+            get
+            {
+                if (comPort == null) comPort = new SerialPort();
+                return comPort;
+            }
+            set
+            {
+                comPort = value;
+            }
+        }
 
         /// <summary>
         /// Drops the old port and opens a new one with no parity and one stop bit. False when the
@@ -20,7 +35,7 @@ namespace FirmwareUpdate
         {
             try
             {
-                if (ComPort != null) ComPort.Dispose();
+                ComPort.Dispose();
                 ComPort = new SerialPort(portName, baudRate, Parity.None, dataBits, StopBits.One);
                 ComPort.Open();
                 return true;
@@ -33,7 +48,7 @@ namespace FirmwareUpdate
 
         public static void CloseComPort()
         {
-            if (ComPort != null && ComPort.IsOpen) ComPort.Close();
+            if (ComPort.IsOpen) ComPort.Close();
         }
     }
 }

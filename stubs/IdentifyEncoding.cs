@@ -1,7 +1,6 @@
 // Stand-in for the encoding detector that the dialogs use on an image's notes; the original
 // library is not served here, so detection is handed on to the UTF.Unknown package.
 using System;
-using System.Text;
 using UtfUnknown;
 
 namespace FirmwareUpdate

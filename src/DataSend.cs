@@ -361,17 +361,18 @@ namespace FirmwareUpdate
         }
 
         /// <summary>
-        /// An aborted thread cannot be started again, so a new one is created. Start on a thread
-        /// that is already running throws ThreadStateException.
+        /// An aborted or ended thread cannot be started again, so a new one is created. Start is
+        /// called only on an unstarted thread, so a running one is left alone.
         /// </summary>
         public static void SendThreadStart()
         {
-            if (UpdateSendThd.ThreadState == ThreadState.Aborted)
+            if ((UpdateSendThd.ThreadState & (ThreadState.Aborted | ThreadState.Stopped)) != 0)
             {
                 UpdateSendThd = new Thread(Send);
             }
 
-            UpdateSendThd.Start();
+            if ((UpdateSendThd.ThreadState & ThreadState.Unstarted) != 0)
+                UpdateSendThd.Start();
 
         }
 

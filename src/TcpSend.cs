@@ -436,12 +436,12 @@ namespace FirmwareUpdate
         }
 
         /// <summary>
-        /// Recreates an aborted thread, resumes a suspended one, and calls Start only from
-        /// Unstarted or Stopped. A thread in the Running or Background state is left alone.
+        /// Recreates an aborted or ended thread, resumes a suspended one, and calls Start only
+        /// from Unstarted. A thread in the Running or Background state is left alone.
         /// </summary>
         public static void SendThreadStart()
         {
-            if (UpdateSendThd.ThreadState == ThreadState.Aborted)
+            if ((UpdateSendThd.ThreadState & (ThreadState.Aborted | ThreadState.Stopped)) != 0)
             {
                 UpdateSendThd = new Thread(Send);
             }

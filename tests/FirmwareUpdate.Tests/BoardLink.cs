@@ -161,7 +161,10 @@ namespace FirmwareUpdate.Tests
             Assert.Empty(Errors);
         }
 
-        private void Send(Action<byte[]> enqueue, byte[] frame, ushort frameId)
+        /// <summary>
+        /// Sends one frame and waits for the board's reply, which must echo its function index.
+        /// </summary>
+        public void Send(Action<byte[]> enqueue, byte[] frame, ushort frameId)
         {
             enqueue(frame);
             BaseMode mode = new BaseMode();

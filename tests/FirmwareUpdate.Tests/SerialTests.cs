@@ -43,6 +43,17 @@ namespace FirmwareUpdate.Tests
         }
 
         [Fact]
+        public void SendThreadStartLeavesARunningThreadAndRestartsAClosedOne()
+        {
+            DataSend.SendThreadStart();
+            DataSend.SendThreadClose();
+            Assert.True(DataSend.UpdateSendThd.Join(5000));
+            DataSend.SendThreadStart();
+            DataSend.UpdateSendThd.IsBackground = true;
+            log.Send(DataSend.DevFrameList.Enqueue, BuildFrame.Broadcast(), 0x0003);
+        }
+
+        [Fact]
         public void PortThatDoesNotExistDoesNotOpen()
         {
             Assert.False(PortHelper.OpenComPort(link.HostPort + "-none", 115200, 8));

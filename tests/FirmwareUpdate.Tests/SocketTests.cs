@@ -41,6 +41,17 @@ namespace FirmwareUpdate.Tests
         }
 
         [Fact]
+        public void SendThreadStartLeavesARunningThreadAndRestartsAClosedOne()
+        {
+            TcpSend.SendThreadStart();
+            TcpSend.SendThreadClose();
+            Assert.True(TcpSend.UpdateSendThd.Join(5000));
+            TcpSend.SendThreadStart();
+            TcpSend.UpdateSendThd.IsBackground = true;
+            log.Send(TcpSend.DevFrameList.Enqueue, BuildFrame.Broadcast(), 0x0003);
+        }
+
+        [Fact]
         public void SilentPeerGivesT0013AfterTheResends()
         {
             link.Reply = answer => null;

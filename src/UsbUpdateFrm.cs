@@ -400,6 +400,7 @@ namespace FirmwareUpdate
                             // handler attached twice. The first reply must reach DevReadID, not
                             // DevRecData.
                             DataSend.DevRecData -= DevRecData;
+                            DataSend.DevRecData -= DevReadID;
                             DataSend.DevRecData += DevReadID;
                             DataSend.DevRecErr -= this.DevRecDataErr;
                             DataSend.DevRecErr += this.DevRecDataErr;
@@ -407,6 +408,7 @@ namespace FirmwareUpdate
                             break;
                         case "2":
                             UsbDataSend.DevRecData -= DevRecData;
+                            UsbDataSend.DevRecData -= DevReadID;
                             UsbDataSend.DevRecData += DevReadID;
                             UsbDataSend.DevRecErr -= this.DevRecDataErr;
                             UsbDataSend.DevRecErr += this.DevRecDataErr;
@@ -414,6 +416,7 @@ namespace FirmwareUpdate
                             break;
                         case "5":
                             TcpSend.DevRecData -= DevRecData;
+                            TcpSend.DevRecData -= DevReadID;
                             TcpSend.DevRecData += DevReadID;
                             TcpSend.DevRecErr -= this.DevRecDataErr;
                             TcpSend.DevRecErr += this.DevRecDataErr;
@@ -421,6 +424,7 @@ namespace FirmwareUpdate
                             break;
                         case "3":
                             UdpSend.DevRecData -= DevRecData;
+                            UdpSend.DevRecData -= DevReadID;
                             UdpSend.DevRecData += DevReadID;
                             UdpSend.DevRecErr -= this.DevRecDataErr;
                             UdpSend.DevRecErr += this.DevRecDataErr;
@@ -618,9 +622,8 @@ namespace FirmwareUpdate
                             {
                                 listData.Add(0xff);
                             }
-                            // _binData now holds the padded image.
-                            _binData = listData.ToArray();
-                            int len = _binData.Length; ;
+                            byte[] paddedData = listData.ToArray();
+                            int len = paddedData.Length; ;
                             int num = len / sendDataLength;        //发送帧数量
                             int sum = num;
                             int index = 0;
@@ -630,10 +633,10 @@ namespace FirmwareUpdate
                                 {
                                     case "3":
                                         //发送一帧256byte数据
-                                        senFrame = BuildFrame.BuildBlock(proId, 260, _binData, index, sendDataLength, sum - num);
+                                        senFrame = BuildFrame.BuildBlock(proId, 260, paddedData, index, sendDataLength, sum - num);
                                         break;
                                     default:
-                                        senFrame = BuildFrame.BuildBlock(proId, 258, _binData, index, sendDataLength, sum - num);
+                                        senFrame = BuildFrame.BuildBlock(proId, 258, paddedData, index, sendDataLength, sum - num);
                                         break;
                                 }
                                 _tempList.Enqueue(senFrame);

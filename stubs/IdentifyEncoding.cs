@@ -8,11 +8,14 @@ namespace FirmwareUpdate
     class IdentifyEncoding
     {
         /// <summary>
-        /// A name that Encoding.GetEncoding accepts, or "OTHER" when nothing is detected.
+        /// A name that Encoding.GetEncoding accepts: "us-ascii" for no bytes, which are plain
+        /// ASCII, or "OTHER" when nothing is detected in the bytes.
         /// </summary>
         public string GetEncodingName(sbyte[] bytes)
         {
             byte[] data = Array.ConvertAll(bytes, b => (byte)b);
+            if (data.Length == 0)
+                return "us-ascii";
             DetectionResult result = CharsetDetector.DetectFromBytes(data);
             if (result.Detected == null || result.Detected.Encoding == null)
                 return "OTHER";

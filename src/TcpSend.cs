@@ -455,7 +455,7 @@ namespace FirmwareUpdate
             }
             else
             {
-                if (UpdateSendThd.ThreadState == ThreadState.Unstarted || UpdateSendThd.ThreadState == ThreadState.Stopped)
+                if (UpdateSendThd.ThreadState == ThreadState.Unstarted)
                     UpdateSendThd.Start();
             }
         }

@@ -6,6 +6,7 @@ using System.Threading;
 using System.Windows.Forms;
 using System.Collections;
 using System.Collections.Generic;
+using System.Collections.Concurrent;
 
 
 namespace FirmwareUpdate
@@ -47,7 +48,7 @@ namespace FirmwareUpdate
         /// <summary>
         /// Frames are sent in queue order, and a null entry is skipped.
         /// </summary>
-        public static Queue<byte[]> DevFrameList = new Queue<byte[]>();
+        public static ConcurrentQueue<byte[]> DevFrameList = new ConcurrentQueue<byte[]>();
 
         /// <summary>
         /// Number of bytes of the current reply held in buffer. It is reset to 0 whenever a reply
@@ -98,7 +99,7 @@ namespace FirmwareUpdate
                             {
                                 try
                                 {
-                                    var data = DevFrameList.Dequeue();
+                                    DevFrameList.TryDequeue(out var data);
                                     if (data == null)
                                     {
                                         Thread.Sleep(1);
@@ -116,7 +117,7 @@ namespace FirmwareUpdate
                                         bool result2=ReceiveData(timeout);
                                         if (!result2)//第二次接收错误
                                         {
-                                            DevFrameList.Clear();
+                                            while (DevFrameList.TryDequeue(out _)) { }
                                             SetOnlineState();
                                         }
                                     }

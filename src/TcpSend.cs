@@ -5,6 +5,7 @@ using System.Threading;
 using System.Windows.Forms;
 using System.Collections;
 using System.Collections.Generic;
+using System.Collections.Concurrent;
 using System.Net.Sockets;
 using System.Net;
 
@@ -39,13 +40,13 @@ namespace FirmwareUpdate
         /// <summary>
         /// Codes raised here: T0013 no reply after all resends, T0015 receive overflow, T0016
         /// length field unreadable, T0017 checksum mismatch, T0018 exception in the receive
-        /// callback.
+        /// callback while the link is up.
         /// </summary>
         public static event ErrEvents DevRecErr;
 
         public static Thread UpdateSendThd = new Thread(Send);
 
-        public static Queue<byte[]> DevFrameList = new Queue<byte[]>();
+        public static ConcurrentQueue<byte[]> DevFrameList = new ConcurrentQueue<byte[]>();
 
         /// <summary>
         /// Set by ReceiveCallback when a valid frame arrives. The send loop polls it to end its
@@ -54,6 +55,15 @@ namespace FirmwareUpdate
         private static bool _resucc = false;//是否收到返回
         private static long received_count = 0;//receive counter
         private static byte[] buffer = new byte[4096];
+        /// <summary>
+        /// Where each receive lands. ReceiveCallback appends what arrived to buffer, so a reply
+        /// split over several segments is assembled there.
+        /// </summary>
+        private static byte[] recBuffer = new byte[4096];
+        /// <summary>
+        /// True from PostReceive until its callback runs, so a resend posts no second receive.
+        /// </summary>
+        private static bool receiving = false;
         private static ManualResetEvent sendDone = new ManualResetEvent(false);
         private static ManualResetEvent receiveDone = new ManualResetEvent(false);
         private static object lockObj_IsConnectSuccess = new object();
@@ -96,7 +106,7 @@ namespace FirmwareUpdate
                                 Thread.Sleep(2);
                                 try
                                 {
-                                    var data = DevFrameList.Dequeue();
+                                    DevFrameList.TryDequeue(out var data);
                                     if (data == null)
                                     {
                                         Thread.Sleep(1);
@@ -111,9 +121,11 @@ namespace FirmwareUpdate
                                     DateTime datetime = DateTime.Now;
                                     try
                                     {
+                                        sendDone.Reset();
                                         socket.BeginSend(data, 0, data.Length, SocketFlags.None, new AsyncCallback(SendCallback), socket);
                                         sendDone.WaitOne();
-                                        socket.BeginReceive(buffer, 0, buffer.Length, SocketFlags.None, new AsyncCallback(ReceiveCallback), socket);
+                                        receiveDone.Reset();
+                                        PostReceive(socket);
                                         // The 1 s wait only bounds how long the receive completion
                                         // may take to start. Success is decided by _resucc within
                                         // the 2 s window below, which counts from before
@@ -124,7 +136,7 @@ namespace FirmwareUpdate
                                     {
                                         // A send or receive call that throws drops the remaining
                                         // queue and reports offline. The wait below still runs.
-                                        DevFrameList.Clear();
+                                        while (DevFrameList.TryDequeue(out _)) { }
                                         SetOnlineState();
                                     }
                                     // Example: if sending and the receive wait take 1200 ms, 800
@@ -152,15 +164,17 @@ namespace FirmwareUpdate
                                             strt = DateTime.Now.ToString("HH:mm:ss fff");
                                             try
                                             {
+                                                sendDone.Reset();
                                                 socket.BeginSend(data, 0, data.Length, SocketFlags.None, new AsyncCallback(SendCallback), socket);
                                                 string str_agin = ByteToString(data, data.Length);
                                                 sendDone.WaitOne();
-                                                socket.BeginReceive(buffer, 0, buffer.Length, SocketFlags.None, new AsyncCallback(ReceiveCallback), socket);
+                                                receiveDone.Reset();
+                                                PostReceive(socket);
                                                 receiveDone.WaitOne(1000);
                                             }
                                             catch
                                             {
-                                                DevFrameList.Clear();
+                                                while (DevFrameList.TryDequeue(out _)) { }
                                                 SetOnlineState();
                                             }
                                             bool bbj = false;
@@ -190,7 +204,7 @@ namespace FirmwareUpdate
                                                 }
                                                 // Any failed resend drops the remaining queue and
                                                 // marks the link down.
-                                                DevFrameList.Clear();
+                                                while (DevFrameList.TryDequeue(out _)) { }
                                                 _tcpConnected = false;
                                                 SetOnlineState();
                                             }
@@ -244,17 +258,20 @@ namespace FirmwareUpdate
                 // Signalled first, so the send thread's 1 s wait ends as soon as any receive
                 // completes, even one that yields no valid frame.
                 receiveDone.Set();
+                receiving = false;
                 if (!remote.Connected) return;
                 int recBytesCount = remote.EndReceive(iar);
+                // No bytes: the board closed the connection, so no further receive is posted.
+                if (recBytesCount == 0) return;
                 byte[] buf = new byte[4096];
-                Array.Copy(buffer, 0, buf, 0, buffer.Length);
+                Array.Copy(recBuffer, 0, buf, 0, recBytesCount);
                 if (buf == null)
                 {
                     if (DevRecErr != null) DevRecErr("T0014");
                     return;
                 }   
 
-                if (received_count + buf.Length > buffer.Length)
+                if (received_count + recBytesCount > buffer.Length)
                 {
                     if (DevRecErr != null) DevRecErr("T0015");
                     Array.Clear(buffer, 0, 65);
@@ -275,12 +292,12 @@ namespace FirmwareUpdate
                     }
                     else
                     {
-                        Array.Copy(buf, 0, buffer, received_count, buf.Length);
-                        received_count += buf.Length;
+                        Array.Copy(buf, 0, buffer, received_count, recBytesCount);
+                        received_count += recBytesCount;
                     }
                     // Fewer than 24 bytes (a frame with one data word) cannot hold the header and
-                    // length field, so nothing is parsed yet.
-                    if (received_count < 24) return;
+                    // length field, so nothing is parsed yet and the next receive is posted.
+                    if (received_count < 24) { PostReceive(remote); return; }
                     var frameheader = GetByteData(buffer, 0, 4);
                     string strFh = ByteArrToStr(frameheader, 4);
                     uint splitcharact = Convert.ToUInt32(strFh, 16);
@@ -304,7 +321,7 @@ namespace FirmwareUpdate
                     UInt32 reclen = 16 + len * 4 + 4;
                     // Example: a count of 5 needs 16 + 20 + 4 = 40 bytes before the frame is
                     // checked.
-                    if (reclen > received_count) return;
+                    if (reclen > received_count) { PostReceive(remote); return; }
                     byte[] recData = new byte[reclen];
                     Array.Copy(buffer, 0, recData, 0, reclen);
                     if (IsFrameIntegrity(recData, len))
@@ -333,14 +350,28 @@ namespace FirmwareUpdate
             }
             catch(Exception ex)
             {
+                // As at the top: a receive ended by a closed or reset link is no reply error (the
+                // check is made again, since the link may go down while EndReceive waits).
+                if (!remote.Connected) return;
                 if (DevRecErr != null) DevRecErr("T0018");
                 return;
             }
         }
 
         /// <summary>
-        /// Completion of BeginSend. sendDone is set only when EndSend returns, and the send thread
-        /// waits on it without a timeout.
+        /// Posts a receive into recBuffer unless one is still pending, so a resend never has two
+        /// receives appending to buffer.
+        /// </summary>
+        private static void PostReceive(Socket remote)
+        {
+            if (receiving) return;
+            receiving = true;
+            remote.BeginReceive(recBuffer, 0, recBuffer.Length, SocketFlags.None, new AsyncCallback(ReceiveCallback), remote);
+        }
+
+        /// <summary>
+        /// Completion of BeginSend. sendDone is set when EndSend returns or throws, since the send
+        /// thread waits on it without a timeout.
         /// </summary>
         private static void SendCallback(IAsyncResult ar)
         {
@@ -354,6 +385,7 @@ namespace FirmwareUpdate
             catch (Exception e)
             {
                 Console.WriteLine(e.ToString());
+                sendDone.Set();
             }
         }
 
@@ -496,10 +528,15 @@ namespace FirmwareUpdate
             //构建一个本机指定端口的EndPoint
             EndPoint localPoint = new IPEndPoint(IPAddress.Parse(localIP),portNo);
             //将Socket绑定到本机指定端口    
+            // The port may still be held by the last connection's TIME_WAIT after a close here.
+            socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
             socket.Bind(localPoint);
             // Applies to synchronous sends only, not to BeginSend.
             socket.SendTimeout = 1000;
             connecting = true;
+            // A new socket is neither connected nor receiving, whatever the last one was.
+            _tcpConnected = false;
+            receiving = false;
             DateTime datetime = DateTime.Now;
             try
             {
@@ -563,9 +600,9 @@ namespace FirmwareUpdate
             lock (lockObj_IsConnectSuccess)
             {
                 Socket remote = (Socket)ar.AsyncState;
-                if (!remote.Connected) return;//如果没有连接则直接返回
                 try
                 {
+                    if (!remote.Connected) return;//如果没有连接则直接返回
                     remote.EndConnect(ar);
                     _tcpConnected = true;
                     if (isTesting) Console.WriteLine("Time:{1}   Socket connected to {0}", remote.RemoteEndPoint.ToString(), DateTime.Now.ToString("HH:mm:ss fff"));

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
@@ -28,7 +29,7 @@ namespace FirmwareUpdate
 
         public static Thread UpdateSendThd = new Thread(Send);
 
-        public static Queue<byte[]> DevFrameList = new Queue<byte[]>();
+        public static ConcurrentQueue<byte[]> DevFrameList = new ConcurrentQueue<byte[]>();
 
         public static string ip = ""; //ip
         public static string localIP = ""; //ip
@@ -57,7 +58,7 @@ namespace FirmwareUpdate
                         Thread.Sleep(1);
                         continue;
                     }
-                    var data = DevFrameList.Dequeue();
+                    DevFrameList.TryDequeue(out var data);
                     if (data == null) continue;
                     bool resucc = false;
                     for (int i = 0; i < 3 && !resucc; i++)
@@ -66,7 +67,7 @@ namespace FirmwareUpdate
                     }
                     if (!resucc)
                     {
-                        DevFrameList.Clear();
+                        while (DevFrameList.TryDequeue(out _)) { }
                         if (DevRecErr != null) DevRecErr("T0013");
                     }
                 }

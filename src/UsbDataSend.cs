@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Collections.Concurrent;
 using System.Threading;
 
 namespace FirmwareUpdate
@@ -28,7 +29,7 @@ namespace FirmwareUpdate
 
         public static Thread UpdateSendThd = new Thread(Send);
 
-        public static Queue<byte[]> DevFrameList = new Queue<byte[]>();
+        public static ConcurrentQueue<byte[]> DevFrameList = new ConcurrentQueue<byte[]>();
 
         private static UsbHidDevice device = null;
 
@@ -58,19 +59,19 @@ namespace FirmwareUpdate
                         Thread.Sleep(1);
                         continue;
                     }
-                    var data = DevFrameList.Dequeue();
+                    DevFrameList.TryDequeue(out var data);
                     if (data == null) continue;
                     try
                     {
                         if (!SendFrame(data) && !SendFrame(data))
                         {
-                            DevFrameList.Clear();
+                            while (DevFrameList.TryDequeue(out _)) { }
                         }
                     }
                     catch (Exception ex)
                     {
                         Console.WriteLine(ex.ToString());
-                        DevFrameList.Clear();
+                        while (DevFrameList.TryDequeue(out _)) { }
                     }
                 }
             }

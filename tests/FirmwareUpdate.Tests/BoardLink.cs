@@ -3,6 +3,7 @@ using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO;
 using System.IO.Ports;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
@@ -19,6 +20,10 @@ namespace FirmwareUpdate.Tests
         public readonly UpdateDevice Board = new UpdateDevice(0x12345678);
         /// <summary>Turns each answer into what is sent back; null sends nothing.</summary>
         public Func<byte[], byte[]> Reply = answer => answer;
+        /// <summary>When above 0, the first SplitAt bytes of a reply go out alone, 50 ms ahead.</summary>
+        public int SplitAt = 0;
+        /// <summary>TCP only: drops the connection with a reset, then gives it 100 ms to arrive.</summary>
+        public Action Reset;
         public string HostPort;
         public int PortNo;
 
@@ -38,6 +43,12 @@ namespace FirmwareUpdate.Tests
                     {
                         int n = read(buf);
                         byte[] answer = Reply(Board.Receive(buf, 0, n));
+                        if (answer != null && SplitAt > 0 && answer.Length > SplitAt)
+                        {
+                            write(answer.Take(SplitAt).ToArray());
+                            Thread.Sleep(50);
+                            answer = answer.Skip(SplitAt).ToArray();
+                        }
                         if (answer != null && answer.Length > 0) write(answer);
                     }
                 }
@@ -79,6 +90,13 @@ namespace FirmwareUpdate.Tests
             };
             link.write = data => client.Send(data);
             link.close = () => { listener.Stop(); if (client != null) client.Close(); };
+            link.Reset = () =>
+            {
+                Replies.WaitFor(() => client != null, 2000);
+                client.LingerState = new LingerOption(true, 0);
+                client.Close();
+                Thread.Sleep(100);
+            };
             link.Start();
             return link;
         }

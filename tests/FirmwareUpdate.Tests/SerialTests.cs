@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Threading;
 using Xunit;
 
@@ -31,7 +32,7 @@ namespace FirmwareUpdate.Tests
             DataSend.DevRecData -= log.OnData;
             DataSend.DevRecErr -= log.OnError;
             DataSend.DevOffLine -= log.OnOffLine;
-            DataSend.DevFrameList.Clear();
+            while (DataSend.DevFrameList.TryDequeue(out _)) { }
             PortHelper.CloseComPort();
             link.Dispose();
         }
@@ -50,6 +51,14 @@ namespace FirmwareUpdate.Tests
             Assert.True(DataSend.UpdateSendThd.Join(5000));
             DataSend.SendThreadStart();
             DataSend.UpdateSendThd.IsBackground = true;
+            log.Send(DataSend.DevFrameList.Enqueue, BuildFrame.Broadcast(), 0x0003);
+        }
+
+        [Fact]
+        public void ReplyAfterNoiseAndSplitInTwoIsStillRead()
+        {
+            link.Reply = answer => new byte[] { 1, 2, 3 }.Concat(answer).ToArray();
+            link.SplitAt = 10;
             log.Send(DataSend.DevFrameList.Enqueue, BuildFrame.Broadcast(), 0x0003);
         }
 

@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using Xunit;
 
 namespace FirmwareUpdate.Tests
@@ -29,7 +30,7 @@ namespace FirmwareUpdate.Tests
         {
             TcpSend.DevRecData -= log.OnData;
             TcpSend.DevRecErr -= log.OnError;
-            TcpSend.DevFrameList.Clear();
+            while (TcpSend.DevFrameList.TryDequeue(out _)) { }
             TcpSend.CloseTCP();
             link.Dispose();
         }
@@ -41,14 +42,42 @@ namespace FirmwareUpdate.Tests
         }
 
         [Fact]
-        public void SendThreadStartLeavesARunningThreadAndRestartsAClosedOne()
+        public void SendThreadStartLeavesARunningThreadAndRestartsAClosedOrEndedOne()
         {
             TcpSend.SendThreadStart();
             TcpSend.SendThreadClose();
             Assert.True(TcpSend.UpdateSendThd.Join(5000));
             TcpSend.SendThreadStart();
+            TcpSend.isAppRunning = false;
+            Assert.True(TcpSend.UpdateSendThd.Join(5000));
+            TcpSend.isAppRunning = true;
+            TcpSend.SendThreadStart();
             TcpSend.UpdateSendThd.IsBackground = true;
             log.Send(TcpSend.DevFrameList.Enqueue, BuildFrame.Broadcast(), 0x0003);
+        }
+
+        [Fact]
+        public void ReplyAfterNoiseAndSplitInTwoIsStillRead()
+        {
+            link.Reply = answer => new byte[] { 1, 2, 3 }.Concat(answer).ToArray();
+            link.SplitAt = 10;
+            log.Send(TcpSend.DevFrameList.Enqueue, BuildFrame.Broadcast(), 0x0003);
+        }
+
+        [Fact]
+        public void RestConnectTCPToABoardThatIsGoneReportsFalse()
+        {
+            link.Dispose();
+            Assert.False(TcpSend.RestConnectTCP());
+        }
+
+        [Fact]
+        public void BoardThatResetsTheConnectionGivesT0013()
+        {
+            link.Reset();
+            TcpSend.DevFrameList.Enqueue(BuildFrame.Broadcast());
+            Replies.WaitFor(() => log.Errors.Contains("T0013"), 10000);
+            Assert.Contains("T0013", log.Errors);
         }
 
         [Fact]
@@ -87,7 +116,7 @@ namespace FirmwareUpdate.Tests
         {
             UdpSend.DevRecData -= log.OnData;
             UdpSend.DevRecErr -= log.OnError;
-            UdpSend.DevFrameList.Clear();
+            while (UdpSend.DevFrameList.TryDequeue(out _)) { }
             UdpSend.CloseUDP();
             link.Dispose();
         }

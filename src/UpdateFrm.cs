@@ -78,8 +78,8 @@ namespace FirmwareUpdate
             {
             }
             #endregion
-            // Device events are subscribed in every constructor call, so each new dialog adds one
-            // more handler.
+            // Device events are subscribed in every constructor call, and Close removes them
+            // again, so a closed dialog handles no more replies.
             DataSend.DevRecData += new DataSend.RecEvents(DevRecData);
             DataSend.DevOffLine += new DataSend.OffLine(Broadcast_Event);
         }
@@ -87,6 +87,7 @@ namespace FirmwareUpdate
         private void ReadBinMess()
         {
             #region
+            FileStream stream = null;
             try
             {
                 string path = dt.Rows[0]["filepath"].ToString();
@@ -95,8 +96,11 @@ namespace FirmwareUpdate
                     return;
                 if (!File.Exists(path))
                     return;
+                // The old payload is dropped first, so a file that fails to parse leaves nothing
+                // for OK to send.
+                _binData = null;
                 //构建文件流
-                FileStream stream = new FileStream(path, FileMode.Open, FileAccess.ReadWrite);
+                stream = new FileStream(path, FileMode.Open, FileAccess.Read);
                 int filelength = (int)stream.Length;
                 byte[] textlen = new byte[4];
                 stream.Position = 4;
@@ -104,7 +108,7 @@ namespace FirmwareUpdate
                 int textleng = BitConverter.ToInt32(textlen, 0);
                 // The text must fit after the 8-byte header, so its length may be at most file
                 // length minus 8; a negative or larger value stops parsing and leaves _binData
-                // unchanged.
+                // null.
                 if (textleng < 0 || textleng > filelength - 8)
                 {
                     stream.Close();
@@ -127,9 +131,9 @@ namespace FirmwareUpdate
                     string s = strText.Substring(strText.Length - 1, 1);
                     _del = s == "T" ? true : false;
                 }
-                // TrimEnd('T') runs before TrimEnd('F'), so a text ending in "FT" loses both
-                // letters, and any trailing T or F that belongs to the notes is removed as well.
-                UpdateText = strText.TrimEnd('T').TrimEnd('F');
+                // Only the one flag letter, T or F, is removed; the notes keep their own last
+                // letters.
+                UpdateText = strText.EndsWith("T") || strText.EndsWith("F") ? strText.Substring(0, strText.Length - 1) : strText;
                 BinPathText = path;
 
                 //是否设备专用,专用文件需要验证设备ID
@@ -164,6 +168,11 @@ namespace FirmwareUpdate
             }
             catch
             {
+            }
+            finally
+            {
+                // A failed parse closes the file too, so it is not left locked.
+                if (stream != null) stream.Close();
             }
             #endregion
         }
@@ -267,9 +276,10 @@ namespace FirmwareUpdate
             _online = false;
             #endregion
             #region 开启发送线程 和 检查设备是否在线的线程
-            // The send thread is started only when it does not exist yet or has never been
-            // started, so calling OK again reuses the thread that is already running.
-            if (DataSend.UpdateSendThd == null || DataSend.UpdateSendThd.ThreadState == ThreadState.Unstarted)
+            // The send thread is started only when it does not exist yet, has never been started
+            // or was ended by an earlier dialog's Close, so calling OK again reuses the thread
+            // that is already running.
+            if (DataSend.UpdateSendThd == null || (DataSend.UpdateSendThd.ThreadState & (ThreadState.Unstarted | ThreadState.Aborted | ThreadState.Stopped)) != 0)
             {
                 DataSend.SendThreadStart();
                 DataSend.UpdateSendThd.IsBackground = true;
@@ -323,6 +333,8 @@ namespace FirmwareUpdate
         public override void Close()
         {
             tm.Enabled = false;
+            DataSend.DevRecData -= DevRecData;
+            DataSend.DevOffLine -= Broadcast_Event;
             DataSend.SendThreadClose();
             if (bworker.IsBusy)
                 bworker.CancelAsync();

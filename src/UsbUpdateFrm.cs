@@ -121,11 +121,13 @@ namespace FirmwareUpdate
         /// <summary>
         /// Image layout: bytes 0-3 product id, bytes 4-7 note length N (Int32), N bytes of notes,
         /// then the firmware. For example, a 2000-byte file with N = 100 yields 2000 - 100 - 8 =
-        /// 1892 firmware bytes. Any failure leaves _binData as it was.
+        /// 1892 firmware bytes. Any failure while parsing leaves _binData null, so OK refuses to
+        /// start.
         /// </summary>
         private void ReadBinMess()
         {
             //读取文件
+            FileStream fs = null;
             try
             {
                 string path = dt.Rows[0]["filepath"].ToString();
@@ -133,8 +135,9 @@ namespace FirmwareUpdate
                 // With no image chosen, the method returns before touching _binData.
                 if (path == "" || name == "") return;
                 if (!File.Exists(path)) return;
+                _binData = null;
                 //获取文件长度
-                FileStream fs = new FileStream(path, FileMode.Open, FileAccess.ReadWrite);
+                fs = new FileStream(path, FileMode.Open, FileAccess.Read);
                 int len = (int)fs.Length;
                 byte[] tlen = new byte[4];
                 //读取备注长度
@@ -166,7 +169,7 @@ namespace FirmwareUpdate
                         _del = false;
                 }
                 //去除T信息
-                UpdateText = message.TrimEnd('T').TrimEnd('F');
+                UpdateText = message.EndsWith("T") || message.EndsWith("F") ? message.Substring(0, message.Length - 1) : message;
                 BinPathText = path;
                 byte[] tid = new byte[4];
                 fs.Position = 0;
@@ -197,6 +200,11 @@ namespace FirmwareUpdate
             {
                 //读取bin文件失败
                 Console.WriteLine(ex.Message);
+            }
+            finally
+            {
+                // A failed parse closes the file too, so it is not left locked.
+                if (fs != null) fs.Close();
             }
         }
 

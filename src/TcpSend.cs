@@ -14,7 +14,7 @@ namespace FirmwareUpdate
     /// <summary>
     /// TCP counterpart of DataSend. It sends queued frames over one static socket, accepts replies
     /// through asynchronous receive callbacks, and reports through the same kind of static events.
-    /// ConnectCallback sets _tcpConnected, and the send loop and CloseTCP clear it.
+    /// ConnectCallback sets _tcpConnected, and ConnectTCP, the send loop and CloseTCP clear it.
     /// </summary>
     class TcpSend
     {

@@ -196,15 +196,15 @@ namespace FirmwareUpdate
                             if (received_count == 0)
                             {
 
-                                int starIndex = Array.IndexOf(buf, Convert.ToByte("65", 16));
-                                if (starIndex < 0)
+                                int startIndex = Array.IndexOf(buf, Convert.ToByte("65", 16));
+                                if (startIndex < 0)
                                 {
                                     Thread.Sleep(1);
                                     passNo++;
                                     continue;
                                 }
-                                Array.Copy(buf, starIndex, buffer, received_count, recBytesCount - starIndex);
-                                received_count += recBytesCount - starIndex; ;
+                                Array.Copy(buf, startIndex, buffer, received_count, recBytesCount - startIndex);
+                                received_count += recBytesCount - startIndex; ;
                             }
                             else
                             {
@@ -305,17 +305,17 @@ namespace FirmwareUpdate
         }
 
         /// <summary>
-        /// Copies len bytes starting at starIndex in reverse order, which turns a little-endian
+        /// Copies len bytes starting at startIndex in reverse order, which turns a little-endian
         /// field into the order ByteArrToStr expects. Returns null when the range runs past the
         /// end. Example: bytes 03 00 00 00 become 00 00 00 03, which reads as 3.
         /// </summary>
-        public static byte[] GetByteData(byte[] frame, int starIndex, int len)
+        public static byte[] GetByteData(byte[] frame, int startIndex, int len)
         {
             byte[] data = new byte[len];
-            if (frame.Length < starIndex + len) return null;
+            if (frame.Length < startIndex + len) return null;
             for (int i = 0; i < len; i++)//返回的数据高字节在高位，低字节在低位，msp430的高字节对应高位，数据
             {
-                data[len - 1 - i] = frame[starIndex + i];
+                data[len - 1 - i] = frame[startIndex + i];
             }
             return data;
         }

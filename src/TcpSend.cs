@@ -283,11 +283,11 @@ namespace FirmwareUpdate
                     if (received_count == 0)
                     {
 
-                        int starIndex = Array.IndexOf(buf, Convert.ToByte("65", 16));
-                        if (starIndex >= 0)
+                        int startIndex = Array.IndexOf(buf, Convert.ToByte("65", 16));
+                        if (startIndex >= 0)
                         {
-                            Array.Copy(buf, starIndex, buffer, received_count, buf.Length - starIndex);
-                            received_count += recBytesCount - starIndex;
+                            Array.Copy(buf, startIndex, buffer, received_count, buf.Length - startIndex);
+                            received_count += recBytesCount - startIndex;
                         }
                     }
                     else
@@ -416,13 +416,13 @@ namespace FirmwareUpdate
         /// Copies len bytes in reverse order, turning a little-endian field into ByteArrToStr
         /// order, and returns null past the end. Example: bytes 05 00 00 00 read as 5.
         /// </summary>
-        public static byte[] GetByteData(byte[] frame, int starIndex, int len)
+        public static byte[] GetByteData(byte[] frame, int startIndex, int len)
         {
             byte[] data = new byte[len];
-            if (frame.Length < starIndex + len) return null;
+            if (frame.Length < startIndex + len) return null;
             for (int i = 0; i < len; i++)//返回的数据高字节在高位，低字节在低位，msp430的高字节对应高位，数据
             {
-                data[len - 1 - i] = frame[starIndex + i];
+                data[len - 1 - i] = frame[startIndex + i];
             }
             return data;
         }

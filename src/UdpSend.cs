@@ -112,9 +112,9 @@ namespace FirmwareUpdate
         /// <summary>
         /// A little-endian 4-byte field, read with TcpSend's helpers.
         /// </summary>
-        private static uint Field(byte[] frame, int starIndex)
+        private static uint Field(byte[] frame, int startIndex)
         {
-            return Convert.ToUInt32(TcpSend.ByteArrToStr(TcpSend.GetByteData(frame, starIndex, 4), 4), 16);
+            return Convert.ToUInt32(TcpSend.ByteArrToStr(TcpSend.GetByteData(frame, startIndex, 4), 4), 16);
         }
 
         /// <summary>

@@ -73,7 +73,7 @@ namespace FirmwareUpdate
             {
                 bool result;
                 int timeout = 5000;
-                bool isComPort;
+                bool isPortOpen;
                 while (true)
                 {
                     if (DevFrameList.Count == 0)
@@ -82,18 +82,18 @@ namespace FirmwareUpdate
                     }
                     else
                     {
-                        isComPort = false;
+                        isPortOpen = false;
                         try
                         {
                             // An exception here is treated like a closed port, so the frame stays
                             // queued and DevOffLine is raised.
-                            isComPort = PortHelper.ComPort.IsOpen;//this one throw exception sometimes;
+                            isPortOpen = PortHelper.ComPort.IsOpen;//this one throw exception sometimes;
                         }
                         catch
                         {
                             Thread.Sleep(1);
                         }
-                        if (isComPort)
+                        if (isPortOpen)
                         {
                             while (DevFrameList.Count > 0)
                             {
@@ -106,7 +106,6 @@ namespace FirmwareUpdate
                                         continue;
                                     }
                                     PortHelper.ComPort.Write(data, 0, data.Count());
-                                    string str = ByteToString(data, data.Count());
                                     // Each frame gets one resend. If the second reply also fails,
                                     // the rest of the queue is dropped so that later frames are
                                     // not sent after a lost one.
@@ -158,8 +157,6 @@ namespace FirmwareUpdate
                 received_count = 0;//receive counter
                 Array.Clear(buffer, 0, 4096);
                 byte[] buf = new byte[4096];
-                int passNo = 0;
-                bool timepass = false;
                 DateTime dttimebeg = DateTime.Now;
                 while (true)
                 {
@@ -176,7 +173,6 @@ namespace FirmwareUpdate
                             return false;
                         }
                         Thread.Sleep(1);
-                        passNo++;
                     }
                     else
                     {
@@ -200,11 +196,10 @@ namespace FirmwareUpdate
                                 if (startIndex < 0)
                                 {
                                     Thread.Sleep(1);
-                                    passNo++;
                                     continue;
                                 }
                                 Array.Copy(buf, startIndex, buffer, received_count, recBytesCount - startIndex);
-                                received_count += recBytesCount - startIndex; ;
+                                received_count += recBytesCount - startIndex;
                             }
                             else
                             {
@@ -214,7 +209,7 @@ namespace FirmwareUpdate
                             Array.Clear(buf, 0, 4096);
 
                             //每次将读到的数据都进行一次完整性检查，以防读到的虽是一段固定长度，但不是包含一个完整帧
-                            if (received_count < 24) { Thread.Sleep(1); passNo++; continue; }
+                            if (received_count < 24) { Thread.Sleep(1); continue; }
                             // The 24-byte minimum above is the size of a frame with one data word
                             // (16 + 4 + 4). The header is stored little-endian, so bytes 65 5A A6
                             // 5A read back as 0x5AA65A65.
@@ -243,7 +238,6 @@ namespace FirmwareUpdate
                             if (reclen != received_count)
                             {
                                 Thread.Sleep(1);
-                                passNo++;
                                 continue;
                             }
                             else

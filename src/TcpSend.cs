@@ -160,13 +160,12 @@ namespace FirmwareUpdate
                                             received_count = 0;//receive counter
                                             Array.Clear(buffer, 0, 4096);
                                             _resucc = false;//是否收到返回
-                                            DateTime datetime_agin = DateTime.Now;
+                                            DateTime datetime_again = DateTime.Now;
                                             strt = DateTime.Now.ToString("HH:mm:ss fff");
                                             try
                                             {
                                                 sendDone.Reset();
                                                 socket.BeginSend(data, 0, data.Length, SocketFlags.None, new AsyncCallback(SendCallback), socket);
-                                                string str_agin = ByteToString(data, data.Length);
                                                 sendDone.WaitOne();
                                                 receiveDone.Reset();
                                                 PostReceive(socket);
@@ -177,13 +176,13 @@ namespace FirmwareUpdate
                                                 while (DevFrameList.TryDequeue(out _)) { }
                                                 SetOnlineState();
                                             }
-                                            bool bbj = false;
-                                            while (datetime_agin.AddMilliseconds(2000) > DateTime.Now)
+                                            bool replied = false;
+                                            while (datetime_again.AddMilliseconds(2000) > DateTime.Now)
                                             {
                                                 Thread.Sleep(1);
                                                 if (_resucc)
                                                 {
-                                                    bbj = true;
+                                                    replied = true;
                                                     break;
                                                 }
                                             }
@@ -193,7 +192,7 @@ namespace FirmwareUpdate
                                                 // After the last resend the socket is shut down and
                                                 // set to null, so sending cannot resume until
                                                 // ConnectTCP or RestConnectTCP succeeds.
-                                                if (!bbj && i == 1)//第二次都没有回来
+                                                if (!replied && i == 1)//第二次都没有回来
                                                 {
                                                     Console.WriteLine("接收超时，发送时间：" + strt);
                                                     if (DevRecErr != null) DevRecErr("T0013");
@@ -379,7 +378,7 @@ namespace FirmwareUpdate
             {
                 Socket remote = (Socket)ar.AsyncState;
                 // Complete sending the data to the remote device.
-                int bytesSent = remote.EndSend(ar);
+                remote.EndSend(ar);
                 sendDone.Set();
             }
             catch (Exception e)

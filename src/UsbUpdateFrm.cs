@@ -138,7 +138,6 @@ namespace FirmwareUpdate
                 _binData = null;
                 //获取文件长度
                 fs = new FileStream(path, FileMode.Open, FileAccess.Read);
-                int len = (int)fs.Length;
                 byte[] tlen = new byte[4];
                 //读取备注长度
                 fs.Position = 4;
@@ -180,17 +179,17 @@ namespace FirmwareUpdate
                 fs.Read(tlen, 0, 4);
                 // Firmware length is the file length minus the notes and the two 4-byte header
                 // fields.
-                int lenth = (int)fs.Length - infolen - 4 - 4;
+                int length = (int)fs.Length - infolen - 4 - 4;
                 fs.Position = infolen + 8;
-                byte[] bs = new byte[lenth];
+                byte[] bs = new byte[length];
                 byte[] bt = new byte[1];
                 int num = 0;
                 // Copies the payload one byte at a time starting right after the notes.
-                while (lenth > 0)
+                while (length > 0)
                 {
                     fs.Read(bt, 0, 1);
                     bs[num++] = bt[0];
-                    lenth--;
+                    length--;
                 }
                 _binData = bs;
                 fs.Close();
@@ -398,8 +397,6 @@ namespace FirmwareUpdate
                 {
                     Console.WriteLine("_addData:" + _addData + System.AppDomain.GetCurrentThreadId());
                     //检测设备是否能正常升级
-                    ushort frameID = 0x00ff & 0x0003;
-                    ProBroadcast pc = new ProBroadcast();
                     byte[] frame = BuildFrame.Broadcast();
                     switch (_portType)
                     {
@@ -569,13 +566,13 @@ namespace FirmwareUpdate
                         {
                             MessText = MessText + Global.GetText("T006", "收到硬件响应返回，固件更新开始。。。") + "\r\n\r\n";
                             Thread.Sleep(1000);
-                            DateTime dt = DateTime.Now;
+                            DateTime datetime = DateTime.Now;
                             //再次确认设备是否还在线
                             bool isConn = false;
                             // Retries reconnecting for up to 7 seconds at about 2 ms intervals.
                             // USB is closed and reopened on each attempt, while TCP and UDP count
                             // as connected at once.
-                            while (dt.AddMilliseconds(7000) > DateTime.Now)
+                            while (datetime.AddMilliseconds(7000) > DateTime.Now)
                             {
                                 bool connected = false;
                                 switch (_portType)
@@ -609,15 +606,15 @@ namespace FirmwareUpdate
                             ushort frameID = 0x0100;
                             Ask ask = new Ask();
                             ask.AskId = 0x00000000;            //设为升级模式
-                            byte[] senFrame = BuildFrame.CommandFormat(proId, frameID, ask);
-                            _tempList.Enqueue(senFrame);
+                            byte[] sendFrame = BuildFrame.CommandFormat(proId, frameID, ask);
+                            _tempList.Enqueue(sendFrame);
                             //发送升级部分的长度，用来确认数据帧的尾部
                             DataLen dlen = new DataLen();
                             // The length is taken before padding so the device knows where the
                             // real firmware ends inside the last block.
                             dlen.Len = (uint)_binData.Length;            //设置数据长度
-                            senFrame = BuildFrame.CommandFormat(proId, 257, dlen);
-                            _tempList.Enqueue(senFrame);
+                            sendFrame = BuildFrame.CommandFormat(proId, 0x0101, dlen);
+                            _tempList.Enqueue(sendFrame);
 
                             #region 升级数据，数据长度只能为2的幂次
                             // Pads to a whole number of blocks with 0xff. For example, 2500 bytes
@@ -631,7 +628,7 @@ namespace FirmwareUpdate
                                 listData.Add(0xff);
                             }
                             byte[] paddedData = listData.ToArray();
-                            int len = paddedData.Length; ;
+                            int len = paddedData.Length;
                             int num = len / sendDataLength;        //发送帧数量
                             int sum = num;
                             int index = 0;
@@ -641,13 +638,13 @@ namespace FirmwareUpdate
                                 {
                                     case "3":
                                         //发送一帧256byte数据
-                                        senFrame = BuildFrame.BuildBlock(proId, 260, paddedData, index, sendDataLength, sum - num);
+                                        sendFrame = BuildFrame.BuildBlock(proId, 0x0104, paddedData, index, sendDataLength, sum - num);
                                         break;
                                     default:
-                                        senFrame = BuildFrame.BuildBlock(proId, 258, paddedData, index, sendDataLength, sum - num);
+                                        sendFrame = BuildFrame.BuildBlock(proId, 0x0102, paddedData, index, sendDataLength, sum - num);
                                         break;
                                 }
-                                _tempList.Enqueue(senFrame);
+                                _tempList.Enqueue(sendFrame);
                                 index = index + sendDataLength;
                                 num--;
                             }
@@ -655,8 +652,8 @@ namespace FirmwareUpdate
                             //升级数据结束了，设为正常模式
                             ask = new Ask();
                             ask.AskId = 0x00000001;            //设置为正常模式
-                            senFrame = BuildFrame.CommandFormat(proId, frameID, ask);
-                            _tempList.Enqueue(senFrame);
+                            sendFrame = BuildFrame.CommandFormat(proId, frameID, ask);
+                            _tempList.Enqueue(sendFrame);
                             // Only the first queued frame is sent now. The rest follow one per
                             // reply.
                             switch (_portType)

@@ -81,7 +81,7 @@ namespace FirmwareUpdate
             // Device events are subscribed in every constructor call, and Close removes them
             // again, so a closed dialog handles no more replies.
             DataSend.DevRecData += new DataSend.RecEvents(DevRecData);
-            DataSend.DevOffLine += new DataSend.OffLine(Broadcast_Event);
+            DataSend.DevOffLine += new DataSend.OffLine(DataSend_DevOffLine);
         }
         //读取bin文件并解析
         private void ReadBinMess()
@@ -129,7 +129,7 @@ namespace FirmwareUpdate
                     // The last character of the trimmed text is a flag: "T" sets _del, any other
                     // character clears it. The flag is then trimmed off before the text is shown.
                     string s = strText.Substring(strText.Length - 1, 1);
-                    _del = s == "T" ? true : false;
+                    _del = s == "T";
                 }
                 // Only the one flag letter, T or F, is removed; the notes keep their own last
                 // letters.
@@ -334,7 +334,7 @@ namespace FirmwareUpdate
         {
             tm.Enabled = false;
             DataSend.DevRecData -= DevRecData;
-            DataSend.DevOffLine -= Broadcast_Event;
+            DataSend.DevOffLine -= DataSend_DevOffLine;
             DataSend.SendThreadClose();
             if (bworker.IsBusy)
                 bworker.CancelAsync();
@@ -405,7 +405,7 @@ namespace FirmwareUpdate
                         sendData = BuildFrame.CommandFormat(proId, 0x0101, dl);
                         _tempList.Enqueue(sendData);
                         PresetDel del = new PresetDel();
-                        del.Del = _del ? (uint)1 : (uint)0;
+                        del.Del = _del ? 1u : 0u;
                         sendData = BuildFrame.CommandFormat(proId, 0x0103, del);
                         _tempList.Enqueue(sendData);
                         //数据段
@@ -503,8 +503,8 @@ namespace FirmwareUpdate
                 DataSend.DevFrameList.Enqueue(data);
                 #endregion
             }
-            // The timer is switched off after each attempt; Broadcast_Event turns it back on while
-            // the device is not online, which drives the next attempt.
+            // The timer is switched off after each attempt; DataSend_DevOffLine turns it back on
+            // while the device is not online, which drives the next attempt.
             tm.Enabled = false;
             #endregion
         }
@@ -537,8 +537,8 @@ namespace FirmwareUpdate
                 bworker.RunWorkerAsync();
             #endregion
         }
-        //收到体征设备广播数据包
-        private void Broadcast_Event()
+        //设备离线事件
+        private void DataSend_DevOffLine()
         {
             #region
             try

@@ -46,7 +46,7 @@ namespace FirmwareUpdate
                 string xmlpath = StartupPath + @"\Update.XML";
                 if (!File.Exists(xmlpath))
                 {
-                    InitiTable();
+                    InitTable();
                 }
                 else
                 {
@@ -177,7 +177,7 @@ namespace FirmwareUpdate
             #endregion
         }
         //没存档打开app时初始化本地缓存
-        private void InitiTable()
+        private void InitTable()
         {
             #region
             dt = new System.Data.DataTable();
@@ -230,7 +230,7 @@ namespace FirmwareUpdate
                 System.Data.DataSet ds = new System.Data.DataSet();
                 ds.Tables.Add(dt.Copy());
                 FileStream stream = new FileStream(filepath, FileMode.Create);
-                // The cache is written here as gb2312, while InitiTable writes it as UTF-8; both
+                // The cache is written here as gb2312, while InitTable writes it as UTF-8; both
                 // are read back through DataSet.ReadXml.
                 System.Xml.XmlTextWriter xmltext = new System.Xml.XmlTextWriter(stream, System.Text.Encoding.GetEncoding("gb2312"));
                 xmltext.Formatting = System.Xml.Formatting.Indented;

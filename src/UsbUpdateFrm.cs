@@ -91,7 +91,7 @@ namespace FirmwareUpdate
                 if (File.Exists(XmlPath) == false)
                 {
                     //文件不存在，创建并初始化
-                    InitiTable();
+                    InitTable();
                 }
                 else
                 {
@@ -210,7 +210,7 @@ namespace FirmwareUpdate
         /// <summary>
         /// 初始表
         /// </summary>
-        private  void InitiTable()
+        private  void InitTable()
         {
             //ports/brate/filename/filepath
             dt = new DataTable();

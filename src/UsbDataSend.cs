@@ -178,7 +178,7 @@ namespace FirmwareUpdate
         /// Opens the board's HID interface and listens to its reports; false when no board is
         /// there.
         /// </summary>
-        public static bool USBConect()
+        public static bool USBConnect()
         {
             device = UsbHidDevice.Open();
             if (device == null) return false;

@@ -368,7 +368,7 @@ namespace FirmwareUpdate
                         isPortOpen = PortHelper.OpenComPort(portName, brate, 8);
                         break;
                     case "2":
-                        isPortOpen = UsbDataSend.USBConect();
+                        isPortOpen = UsbDataSend.USBConnect();
                         break;
                     case "5":
                         if (TcpSend.socket != null) TcpSend.CloseTCP();
@@ -584,7 +584,7 @@ namespace FirmwareUpdate
                                         break;
                                     case "2":
                                         UsbDataSend.CloseUSB();
-                                        connected = UsbDataSend.USBConect();
+                                        connected = UsbDataSend.USBConnect();
                                         break;
                                     case "5": connected = true; break;
                                     case "3": connected = true; break;

@@ -16,7 +16,7 @@ namespace FirmwareUpdate.Tests
             UsbDataSend.DevRecErr += log.OnError;
             try
             {
-                Assert.True(UsbDataSend.USBConect());
+                Assert.True(UsbDataSend.USBConnect());
                 UsbDataSend.SendThreadStart();
                 UsbDataSend.UpdateSendThd.IsBackground = true;
                 log.Update(UsbDataSend.DevFrameList.Enqueue, UsbHidDevice.Board, 0x0102, 1024);
@@ -38,7 +38,7 @@ namespace FirmwareUpdate.Tests
             UsbDataSend.DevRecErr += log.OnError;
             try
             {
-                Assert.True(UsbDataSend.USBConect());
+                Assert.True(UsbDataSend.USBConnect());
                 UsbDataSend.SendThreadStart();
                 UsbDataSend.UpdateSendThd.IsBackground = true;
                 byte[] frame = BuildFrame.Broadcast();
@@ -63,7 +63,7 @@ namespace FirmwareUpdate.Tests
         public void NoBoardGivesNoConnection()
         {
             UsbHidDevice.Board = null;
-            Assert.False(UsbDataSend.USBConect());
+            Assert.False(UsbDataSend.USBConnect());
         }
     }
 }

@@ -406,18 +406,5 @@ namespace FirmwareUpdate
             }
             return strBuf;
         }
-
-        /// <summary>
-        /// Same as ByteArrToStr, but each byte is followed by a space, for display.
-        /// </summary>
-        public static string ByteToString(byte[] b, int len)
-        {
-            string strBuf = "";
-            for (int i = 0; i < len; i++)
-            {
-                strBuf += b[i].ToString("X2") + " ";//转换成字符串16进制格式 每转换一次字节加一个空格
-            }
-            return strBuf;
-        }
     }
 }
